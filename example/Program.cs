@@ -85,7 +85,7 @@ void Run(string[] a)
         case "member": Member(ulong.Parse(a[1]), a[2]); break;
         case "part": Part(ulong.Parse(a[1])); break;
         case "ride": Player.Local.IsInVehicle = a[1] == "on"; Frame(); break;
-        case "move": Player.Local.transform.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3])); Frame(); break;
+        case "move": Player.Local.Avatar.LeftShoulder.parent.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3])); Frame(); break;
         case "install": Register(new OtherMod(), new MelonInfoAttribute(typeof(OtherMod), a[1], "1.0.0", "someone")); break;
         case "wait": Frames(Num(a[1])); break;
         case "show": Show(); break;
@@ -255,13 +255,13 @@ void Show()
 {
     Console.WriteLine("Hotbar: " + string.Join(" | ", inv.hotbarSlots.Select((s, i) =>
         $"{i + 1}{(s == inv.equippedSlot ? "*" : "")} {(s.ItemInstance == null ? "-" : Name(s.ItemInstance))}")));
-    if (!menu.IsOpen) Console.WriteLine("Menu: closed");
+    int cols = menu.SlotGridLayout.constraintCount;
+    if (!menu.IsOpen) Console.WriteLine($"Menu: closed (grid of {cols} columns)");
     else
     {
         Console.WriteLine($"Menu: {menu.TitleLabel.text} ({menu.SubtitleLabel.text})");
         var cells = Enumerable.Range(0, menu.SlotsUIs.Length).Select(i => menu.SlotsUIs[i]).Where(c => c.gameObject.activeSelf)
             .Select((c, i) => $"[{i + 1} {(c.assignedSlot?.ItemInstance is ItemInstance it ? Name(it) : "-")}]").ToList();
-        int cols = menu.SlotGridLayout.constraintCount;
         for (int i = 0; i < cells.Count; i += cols) Console.WriteLine("  " + string.Join(" ", cells.Skip(i).Take(cols)));
     }
     foreach (Player p in Player.PlayerList)
@@ -270,9 +270,12 @@ void Show()
             GameObject bag = p.Avatar.transform.GetChild(i).gameObject;
             if (bag.name == "Rig") continue;
             Renderer r = bag.GetComponentsInChildren<Renderer>(true)[0];
-            Console.WriteLine($"Worn: {(p.IsLocalPlayer ? "you" : p.PlayerCode)}, {bag.name} at {bag.transform.position} facing {bag.transform.forward}, " +
+            Console.WriteLine($"Worn: {(p.IsLocalPlayer ? "you" : p.PlayerCode)}, {bag.name} #{bag.GetInstanceID()} at {bag.transform.position} facing {bag.transform.forward}, " +
                 $"layer {bag.layer}, shadows {r.shadowCastingMode}, {(bag.activeSelf ? "shown" : "hidden")}");
         }
+    if (Lobby.Instance.IsInLobby)
+        foreach (ulong id in SteamMatchmaking.Members[LobbyId])
+            Console.WriteLine($"Lobby member {id}: wsbp = {SteamMatchmaking.GetLobbyMemberData(Lobby.Instance.LobbySteamID, new CSteamID { m_SteamID = id }, "wsbp")}");
 }
 
 string Name(ItemInstance item) =>

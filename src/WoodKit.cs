@@ -42,7 +42,7 @@ internal static class Kit
             if (def == null)
             {
                 def = ScriptableObject.CreateInstance<StorableItemDefinition>();
-                def.ID = spec.Id; def.Name = spec.Name; def.StackLimit = 1; def.legalStatus = ELegalStatus.Legal;
+                def.ID = spec.Id; def.Name = spec.Name; def.legalStatus = ELegalStatus.Legal;
                 Registry.AddToRegistry(def);
             }
             foreach (ShopInterface shop in ShopInterface.AllShops)
