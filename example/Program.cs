@@ -161,7 +161,7 @@ void Leave()
 Player AddPlayer(ulong id)
 {
     Player p = Player.PlayerList.Find(q => q.PlayerCode == id.ToString());
-    if (p != null || Player.Local == null && id != Me) return p;
+    if (p != null || Player.Local == null && id != Me) return p;  // there already, or no world yet
     var go = new GameObject("Player " + id);
     p = go.AddComponent<Player>();
     p.PlayerCode = id.ToString();
@@ -217,8 +217,8 @@ void Part(ulong id)
 
 void Buy(string id)
 {
-    var shop = ShopInterface.AllShops.Find(s => s.Listings.Exists(l => string.Equals(l.Item.ID, id, StringComparison.OrdinalIgnoreCase)));
-    ShopListing listing = shop?.Listings.Find(l => string.Equals(l.Item.ID, id, StringComparison.OrdinalIgnoreCase));
+    var (shop, listing) = ShopInterface.AllShops.SelectMany(s => s.Listings, (s, l) => (s, l))
+        .FirstOrDefault(x => string.Equals(x.l.Item.ID, id, StringComparison.OrdinalIgnoreCase));
     if (listing == null) Console.WriteLine($"No shop sells {id}.");
     else Get(listing.Item.GetDefaultInstance(1), null, $"At the {shop.ShopName}, for ${listing.Price:0}, you bought");
 }

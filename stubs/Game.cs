@@ -3,7 +3,6 @@
 // Everything lives in memory; the host (example/) builds the world and drives it.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Il2CppInterop.Runtime.Injection;
