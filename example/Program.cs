@@ -232,7 +232,7 @@ void Get(ItemInstance item, string packaging, string how)
     Frame();
 }
 
-ItemSlotUI Cell(string n) => menu.IsOpen && menu.SlotsUIs[int.Parse(n) - 1].gameObject.activeSelf ? menu.SlotsUIs[int.Parse(n) - 1] : null;
+ItemSlotUI Cell(string n) => menu.IsOpen && menu.SlotsUIs[int.Parse(n) - 1] is ItemSlotUI c && c.gameObject.activeSelf ? c : null;
 
 void Store(HotbarSlot from, ItemSlotUI to)
 {

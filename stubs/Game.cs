@@ -139,8 +139,9 @@ namespace Il2CppScheduleOne.Persistence.Datas
         {
             for (int i = 0; i < Items.Length && i < slots.Count; i++)
             {
-                ItemInstance item = Items[i] == null ? null : Registry.GetItem<ItemDefinition>(Items[i].ID)?.GetDefaultInstance(Items[i].Quantity);
-                if (item is ProductItemInstance p && Items[i].Packaging != null) p.AppliedPackaging = Registry.GetItem<PackagingDefinition>(Items[i].Packaging);
+                ItemData d = Items[i];
+                ItemInstance item = d == null ? null : Registry.GetItem<ItemDefinition>(d.ID)?.GetDefaultInstance(d.Quantity);
+                if (item is ProductItemInstance p && d.Packaging != null) p.AppliedPackaging = Registry.GetItem<PackagingDefinition>(d.Packaging);
                 if (item != null) slots[i].SetStoredItem(item);
             }
         }

@@ -59,26 +59,27 @@ namespace MelonLoader
 
     public class MelonPreferences_Category
     {
-        private readonly string _id;
-        internal MelonPreferences_Category(string id) => _id = id;
+        private readonly Dictionary<string, string> _written = new();
 
-        // The value is the one the user wrote under [Category] as `Name = value`, else the default.
-        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
+        // What the user wrote under [Category] as `Name = value` lines.
+        internal MelonPreferences_Category(string id)
         {
-            var entry = new MelonPreferences_Entry<T> { Value = default_value };
             string path = Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
-            if (!File.Exists(path)) return entry;
+            if (!File.Exists(path)) return;
             string section = null;
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
                 if (line.StartsWith("[")) section = line.Trim('[', ']');
-                else if (section == _id && eq > 0 && line.Substring(0, eq).Trim() == identifier)
-                    entry.Value = (T)Convert.ChangeType(line.Substring(eq + 1).Trim().Trim('"'), typeof(T), CultureInfo.InvariantCulture);
+                else if (section == id && eq > 0) _written[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim().Trim('"');
             }
-            return entry;
         }
+
+        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value) => new()
+        {
+            Value = _written.TryGetValue(identifier, out string v) ? (T)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture) : default_value
+        };
     }
 
     public class MelonPreferences_Entry<T>
