@@ -202,7 +202,7 @@ internal static class Bag
         _loaded = false; _menuOpen = false;
         if (_mine != null) UnityEngine.Object.Destroy(_mine);
         _mine = null; _mineKind = 0;
-        foreach (var e in Others.Values) if (e.Item1 != null) UnityEngine.Object.Destroy(e.Item1);
+        foreach (var e in Others.Values) if (e.go != null) UnityEngine.Object.Destroy(e.go);
         Others.Clear();
         _shared = null;
     }
@@ -353,7 +353,7 @@ internal static class Bag
                 // Up to 8 cells use at most 4 columns. More cells fill two rows, e.g. 10 cells
                 // give 5 columns and 15 give 8.
                 int cols = cells <= 8 ? Mathf.Min(4, cells) : Mathf.CeilToInt(cells / 2f);
-                WoodKit.StorageGrid.Columns(m, cols, cells);
+                StorageGrid.Columns(m, cols, cells);
             }
             catch { }
         }
@@ -363,7 +363,7 @@ internal static class Bag
     // Put the storage menu's grid back the way it was.
     private static void PutButtonBack()
     {
-        WoodKit.StorageGrid.Restore();
+        StorageGrid.Restore();
     }
 
     public static void CloseMenu()
@@ -377,7 +377,7 @@ internal static class Bag
     }
 
     // Called while a bag is in hand: prompt to wear it.
-    public static bool HeldInHand(WoodKit.ItemSpec spec, Camera cam, Player player, out string hint)
+    public static bool HeldInHand(ItemSpec spec, Camera cam, Player player, out string hint)
     {
         BagKind k = BagModels.ById(spec.Id);
         hint = null;
@@ -526,7 +526,7 @@ internal static class Bag
         if (BagCore.ShowOwn)
         {
             SetLayerAll(bag.transform, 0);
-            foreach (var rend in bag.GetComponentsInChildren<Renderer>(true)) rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+            foreach (var rend in bag.GetComponentsInChildren<Renderer>(true)) rend.shadowCastingMode = ShadowCastingMode.On;
             return;
         }
 
@@ -723,31 +723,29 @@ internal static class Bag
                         // The name match is case-insensitive, and only the first matching mod is
                         // used.
                         if (m.Info.Name.IndexOf("backpack", StringComparison.OrdinalIgnoreCase) < 0) continue;   // a real backpack mod, not any installed mod
+                        KeyCode theirs = KeyCode.B;
+                        // Read their key from their config without adding a reference to them.
+                        try
                         {
-                            KeyCode theirs = KeyCode.B;
-                            // Read their key from their config without adding a reference to them.
-                            try
-                            {
-                                string p = Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "Backpack.cfg");
-                                if (File.Exists(p))
-                                    foreach (string raw in File.ReadAllLines(p))
+                            string p = Path.Combine(MelonEnvironment.UserDataDirectory, "Backpack.cfg");
+                            if (File.Exists(p))
+                                foreach (string raw in File.ReadAllLines(p))
+                                {
+                                    string l = raw.Trim();
+                                    // A missing file or missing line leaves their key at B. If
+                                    // several ToggleKey lines exist, the last one wins.
+                                    if (l.StartsWith("ToggleKey", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        string l = raw.Trim();
-                                        // A missing file or missing line leaves their key at B. If
-                                        // several ToggleKey lines exist, the last one wins.
-                                        if (l.StartsWith("ToggleKey", StringComparison.OrdinalIgnoreCase))
-                                        {
-                                            int eq = l.IndexOf('=');
-                                            if (eq > 0) theirs = FybCommon.Keys.Parse(l.Substring(eq + 1).Trim().Trim('"'), KeyCode.B);
-                                        }
+                                        int eq = l.IndexOf('=');
+                                        if (eq > 0) theirs = FybCommon.Keys.Parse(l.Substring(eq + 1).Trim().Trim('"'), KeyCode.B);
                                     }
-                            }
-                            catch { }
-                            Key = theirs;
-                            Kit.Log?.Msg($"Another backpack mod ({m.Info.Name}) is installed. It opens with {theirs}" +
-                                (mine == theirs ? ", so this one opens with K. You can change the key in Mod Settings." : "."));
-                            break;
+                                }
                         }
+                        catch { }
+                        Key = theirs;
+                        Kit.Log?.Msg($"Another backpack mod ({m.Info.Name}) is installed. It opens with {theirs}" +
+                            (mine == theirs ? ", so this one opens with K. You can change the key in Mod Settings." : "."));
+                        break;
                     }
                 }
                 catch (Exception e) { Kit.Log?.Warning("Couldn't check for other backpack mods: " + e.Message); }
