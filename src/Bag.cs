@@ -282,7 +282,7 @@ internal static class Bag
             try { open = StorageMenu.Instance != null && StorageMenu.Instance.IsOpen; } catch { }
             // The menu was closed by something else, so our state is dropped and the grid
             // restored.
-            if (!open) { _menuOpen = false; _dirty = true; PutButtonBack(); return; }
+            if (!open) { _menuOpen = false; _dirty = true; PutGridBack(); return; }
 
             // _heldUsed marks this press as spent, so releasing the key doesn't count as a tap
             // that reopens the bag.
@@ -361,7 +361,7 @@ internal static class Bag
     }
 
     // Put the storage menu's grid back the way it was.
-    private static void PutButtonBack()
+    private static void PutGridBack()
     {
         StorageGrid.Restore();
     }
@@ -369,7 +369,7 @@ internal static class Bag
     public static void CloseMenu()
     {
         // The grid is restored even when our flag says the menu is already closed.
-        PutButtonBack();
+        PutGridBack();
         if (!_menuOpen) return;
         _menuOpen = false;
         try { StorageMenu m = StorageMenu.Instance; if (m != null && m.IsOpen) m.Close(); } catch { }
