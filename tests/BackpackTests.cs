@@ -7,7 +7,7 @@ using Xunit;
 
 // Each test starts the built example host in a folder of its own, types commands (";" between
 // them) and reads what it prints and the files it leaves, as a player would.
-public class JobTests
+public class BackpackTests
 {
     private const string Save = "Saves/SaveGame_1/Mods/Bag.txt", Coop = "UserData/Backpacks/Coop/76561198000000001.txt";
     private const string Water = "{\"ID\":\"water\",\"Quantity\":1}";
